@@ -33,11 +33,11 @@ namespace Microsoft.Web.WebView2.Core {
 
     public class CoreWebView2Settings {
         public string UserAgent { get; set; } = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) WebView2";
-        public bool IsStatusBarEnabled { get; set; } = true;
-        public bool AreDevToolsEnabled { get; set; } = true;
-        public bool IsGeneralAutofillEnabled { get; set; } = true;
+        public bool IsStatusBarEnabled { get; set; }
+        public bool AreDevToolsEnabled { get; set; }
+        public bool IsGeneralAutofillEnabled { get; set; }
         public bool IsPasswordAutosaveEnabled { get; set; }
-        public bool AreHostObjectsAllowed { get; set; } = true;
+        public bool AreHostObjectsAllowed { get; set; }
     }
 
     public enum CoreWebView2WebErrorStatus {
