@@ -29,11 +29,6 @@ namespace DranoRex.Testes
             return App.GetType("DranoRex." + tipo).GetMethod(metodo, Todos).Invoke(null, args);
         }
 
-        public static object Chamar(object alvo, string metodo, params object[] args)
-        {
-            return alvo.GetType().GetMethod(metodo, Todos).Invoke(alvo, args);
-        }
-
         public static object Campo(object alvo, string nome)
         {
             return alvo.GetType().GetField(nome, Todos).GetValue(alvo);
