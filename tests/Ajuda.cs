@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -6,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace DranoRex.Testes
 {
@@ -29,20 +31,47 @@ namespace DranoRex.Testes
             return App.GetType("DranoRex." + tipo).GetMethod(metodo, Todos).Invoke(null, args);
         }
 
+        public static object Chamar(object alvo, string metodo, params object[] args)
+        {
+            return alvo.GetType().GetMethod(metodo, Todos).Invoke(alvo, args);
+        }
+
         public static object Campo(object alvo, string nome)
         {
             return alvo.GetType().GetField(nome, Todos).GetValue(alvo);
         }
 
-        // A janela como o AbrirApp a monta, na thread do teste, com as mensagens dela rodando.
-        public static Form AbrirJanela(Uri site, string pedido)
+        // A janela como o AbrirApp a monta, na thread do teste, ainda sem mostrar.
+        public static Form Janela(Uri site, string pedido)
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Chamar("Programa", "PrepararMotor");
-            var janela = (Form)Activator.CreateInstance(App.GetType("DranoRex.JanelaPrincipal"), site, pedido);
+            return (Form)Activator.CreateInstance(App.GetType("DranoRex.JanelaPrincipal"), site, pedido);
+        }
+
+        public static Form AbrirJanela(Uri site, string pedido)
+        {
+            var janela = Janela(site, pedido);
             janela.Show();
             return janela;
         }
+
+        // A janela com o motor pronto e sem rede: cada navegação que ela começa vai para idas e é
+        // cancelada, menos as páginas do próprio app (about:).
+        public static Form JanelaSemRede(string site, List<string> idas)
+        {
+            var janela = Janela(new Uri(site), null);
+            Web(janela).EnsureCoreWebView2Async(null);
+            Web(janela).CoreWebView2.NavigationStarting += (s, e) =>
+            {
+                idas.Add(e.Uri);
+                e.Cancel = !e.Uri.StartsWith("about:");
+            };
+            janela.Show();
+            return janela;
+        }
+
+        public static WebView2 Web(Form janela) { return (WebView2)Campo(janela, "web"); }
 
         public static bool Esperar(Func<bool> pronto)
         {
