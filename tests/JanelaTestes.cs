@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -104,16 +105,17 @@ namespace DranoRex.Testes
                 ("https://www.exemplo.test/", "about:blank", false, null),
                 ("https://www.exemplo.test/", "data:text/html,oi", false, null),
             };
-            foreach (var (site, endereco, cancela, depois) in casos)
-                using (Form janela = JanelaSemRede(site, idas))
-                {
-                    idas.Clear();
-                    var e = new CoreWebView2NavigationStartingEventArgs(endereco);
-                    Chamar(janela, "AoNavegar", null, e);
-                    Application.DoEvents();
-                    Assert.True(cancela == e.Cancel, endereco);
-                    Assert.Equal(depois == null ? new string[0] : new[] { depois }, idas);
-                }
+            foreach (var doSite in casos.GroupBy(caso => caso.Item1))
+                using (Form janela = JanelaSemRede(doSite.Key, idas))
+                    foreach (var (_, endereco, cancela, depois) in doSite)
+                    {
+                        idas.Clear();
+                        var e = new CoreWebView2NavigationStartingEventArgs(endereco);
+                        Chamar(janela, "AoNavegar", null, e);
+                        Application.DoEvents();
+                        Assert.True(cancela == e.Cancel, endereco);
+                        Assert.Equal(depois == null ? new string[0] : new[] { depois }, idas);
+                    }
         }
 
         // Trabalho 10: janela nova do site ou de um irmão abre nesta mesma; de outro site, não.
