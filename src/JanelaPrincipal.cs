@@ -262,14 +262,15 @@ namespace DranoRex {
                 return;
             }
             if (LoginDeTerceiro(u)) return; // GitHub e Discord entram aqui mesmo
-            // O resto dos sites de fora abre no navegador padrão, fora do app.
+            // O resto dos sites de fora abre no navegador padrão, fora do app; outro esquema
+            // (arquivo, protocolo de programa) não vai para o shell.
             e.Cancel = true;
-            AbrirFora(u.ToString());
+            if (u.Scheme == "https" || u.Scheme == "http") AbrirFora(u.ToString());
         }
 
         void AoAbrirJanela(object sender, CoreWebView2NewWindowRequestedEventArgs e) {
             // Always handled, so WebView2 never opens its own popup window. Site links open in
-            // this same view and everything else opens in the default browser.
+            // this same view and other web addresses open in the default browser.
             e.Handled = true;
             if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri u)) return;
             string interno = DentroDoApp(u);
@@ -277,7 +278,7 @@ namespace DranoRex {
             // check is not repeated here, because AoNavegar still runs for the resulting
             // navigation.
             if (DoSite(u) || interno != null) { web.CoreWebView2.Navigate(interno ?? u.ToString()); return; }
-            AbrirFora(u.ToString());
+            if (u.Scheme == "https" || u.Scheme == "http") AbrirFora(u.ToString());
         }
 
         void AoTerminar(object sender, CoreWebView2NavigationCompletedEventArgs e) {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -69,6 +70,17 @@ namespace DranoRex.Testes
             };
             janela.Show();
             return janela;
+        }
+
+        // Um programa com o nome do link numa pasta do PATH: o Mono o roda se o link chegar ao shell.
+        // Devolve o arquivo que ele cria ao rodar.
+        public static string ProgramaDoLink(string link)
+        {
+            string programa = Path.Combine(Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME"), Path.GetRandomFileName())).FullName, link);
+            File.WriteAllText(programa, "#!/bin/sh\ntouch \"$0.aberto\"\n");
+            Process.Start("chmod", "+x \"" + programa + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(programa) + ":" + Environment.GetEnvironmentVariable("PATH"));
+            return programa + ".aberto";
         }
 
         public static WebView2 Web(Form janela) { return (WebView2)Campo(janela, "web"); }

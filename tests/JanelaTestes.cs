@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -104,7 +105,9 @@ namespace DranoRex.Testes
                 ("https://www.exemplo.test/", "https://exemplo.org/", true, null),
                 ("https://www.exemplo.test/", "about:blank", false, null),
                 ("https://www.exemplo.test/", "data:text/html,oi", false, null),
+                ("https://www.exemplo.test/", "teste-app:abrir", true, null),
             };
+            string aberto = ProgramaDoLink("teste-app:abrir");
             foreach (var doSite in casos.GroupBy(caso => caso.Item1))
                 using (Form janela = JanelaSemRede(doSite.Key, idas))
                     foreach (var (_, endereco, cancela, depois) in doSite)
@@ -116,18 +119,22 @@ namespace DranoRex.Testes
                         Assert.True(cancela == e.Cancel, endereco);
                         Assert.Equal(depois == null ? new string[0] : new[] { depois }, idas);
                     }
+            Thread.Sleep(500);
+            Assert.False(File.Exists(aberto)); // o link que não é da web não foi entregue ao shell
         }
 
         // Trabalho 10: janela nova do site ou de um irmão abre nesta mesma; de outro site, não.
         [Fact]
         public void JanelaNovaAbreNoAppSoParaOSite()
         {
+            string aberto = ProgramaDoLink("teste-app:abrir");
             using (Form janela = JanelaSemRede("https://www.exemplo.test/", idas))
                 foreach (var (endereco, ida) in new[]
                 {
                     ("https://www.exemplo.test/ajuda", "https://www.exemplo.test/ajuda"),
                     ("https://docs.exemplo.test/api", "https://www.exemplo.test/docs/api"),
                     ("https://exemplo.org/", null),
+                    ("teste-app:abrir", null),
                 })
                 {
                     idas.Clear();
@@ -136,6 +143,8 @@ namespace DranoRex.Testes
                     Assert.True(e.Handled);
                     Assert.Equal(ida == null ? new string[0] : new[] { ida }, idas);
                 }
+            Thread.Sleep(500);
+            Assert.False(File.Exists(aberto));
         }
 
         // Trabalho 11: sem conexão, o aviso do app leva de volta ao último endereço do site.
