@@ -23,10 +23,12 @@ namespace DranoRex {
         readonly Uri site;
         Bitmap arte;
         /// <summary>
-        /// Holds a request that arrived before the browser engine existed; OnLoad or TratarPedido
+        /// Holds a request that arrived before the browser engine was ready; OnLoad or TratarPedido
         /// consumes it and clears it back to null.
         /// </summary>
         string pendente;
+        // Só no fim do OnLoad: antes disso o motor pode existir e o OnLoad ainda abrir o painel por cima.
+        bool pronto;
         /// <summary>
         /// Only addresses of the site's own host and port are kept here, so the offline notice
         /// never sends the user back to an outside page.
@@ -194,6 +196,7 @@ namespace DranoRex {
 
             // The field is cleared before handling so that a nested TratarPedido cannot process
             // the same request twice.
+            pronto = true;
             if (pendente != null) {
                 string p = pendente; pendente = null;
                 TratarPedido(p);
@@ -370,7 +373,7 @@ namespace DranoRex {
 
             // If the engine is not ready yet, the request is stored in pendente and replayed at
             // the end of OnLoad.
-            if (web.CoreWebView2 == null) { pendente = pedido; return; }
+            if (!pronto) { pendente = pedido; return; }
 
             string codigo = Programa.CodigoDoPedido(pedido);
             if (codigo != null) {
