@@ -16,7 +16,6 @@ namespace DranoRex
         // Um app por pessoa: quem abrir depois avisa este aqui e sai.
         static readonly string Canal = "DranoRex.App." + Environment.UserName;
         public static bool Desenvolvedor;
-        static Action<int, string> progresso;
 
         [STAThread]
         static int Main(string[] args)
@@ -86,10 +85,9 @@ namespace DranoRex
         static Uri Site()
         {
             string forcado = Environment.GetEnvironmentVariable("DRANOREX_APP_URL");
-            Uri forcadoUri;
             // Only an absolute http or https address is accepted. Any other value, or an
             // unparseable one, falls back to the fixed site.
-            if (!string.IsNullOrEmpty(forcado) && Uri.TryCreate(forcado, UriKind.Absolute, out forcadoUri)
+            if (!string.IsNullOrEmpty(forcado) && Uri.TryCreate(forcado, UriKind.Absolute, out Uri forcadoUri)
                 && (forcadoUri.Scheme == "https" || forcadoUri.Scheme == "http"))
                 return forcadoUri;
             return new Uri("https://dranorex.com.br/");
@@ -141,12 +139,12 @@ namespace DranoRex
             if (nome != "Microsoft.Web.WebView2.Core.dll" &&
                 nome != "Microsoft.Web.WebView2.WinForms.dll")
                 return null;
-            using (Stream baixado = Assembly.GetExecutingAssembly().GetManifestResourceStream(nome))
+            using (Stream embutido = Assembly.GetExecutingAssembly().GetManifestResourceStream(nome))
             {
-                if (baixado == null) return null;
+                if (embutido == null) return null;
                 using (MemoryStream memoria = new MemoryStream())
                 {
-                    baixado.CopyTo(memoria);
+                    embutido.CopyTo(memoria);
                     // The assembly is loaded from bytes, so no copy of it is ever written to disk.
                     return Assembly.Load(memoria.ToArray());
                 }
@@ -168,7 +166,7 @@ namespace DranoRex
             {
                 // Quem está chamando não é o dono do foreground (é o Explorer/navegador),
                 // então o processo novo libera a janela aberta para vir à frente.
-                Nativo.AllowSetForegroundWindow(-1);
+                Nativo.AllowSetForegroundWindow(Nativo.ASFW_ANY);
                 using (NamedPipeClientStream canal = new NamedPipeClientStream(".", Canal, PipeDirection.Out))
                 {
                     // If no server answers within 3000 ms, Connect throws. The catch below then
