@@ -217,12 +217,12 @@ namespace DranoRex {
         // entram aqui, reescritos para o servidor de origem.
         string DentroDoApp(Uri u) {
             // sem o www., o irmão não vira status.www.…
-            string basa = site.Host.StartsWith("www.") ? site.Host.Substring(4) : site.Host;
+            string dominio = site.Host.StartsWith("www.") ? site.Host.Substring(4) : site.Host;
             // A bare root path becomes empty, so status.host/ maps to /status and not /status/.
             string caminho = u.PathAndQuery == "/" ? "" : u.PathAndQuery;
-            if (string.Equals(u.Host, "status." + basa, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(u.Host, "status." + dominio, StringComparison.OrdinalIgnoreCase))
                 return new Uri(site, "/status" + caminho + u.Fragment).ToString();
-            if (string.Equals(u.Host, "docs." + basa, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(u.Host, "docs." + dominio, StringComparison.OrdinalIgnoreCase))
                 return new Uri(site, "/docs" + caminho + u.Fragment).ToString();
             return null;
         }
@@ -295,14 +295,14 @@ namespace DranoRex {
             var falha = e.WebErrorStatus;
             // Only network failures show the offline notice. Other failures, such as certificate
             // errors, fall through to the engine's own page.
-            bool semLuz = falha == CoreWebView2WebErrorStatus.CannotConnect
+            bool semRede = falha == CoreWebView2WebErrorStatus.CannotConnect
                 || falha == CoreWebView2WebErrorStatus.Disconnected
                 || falha == CoreWebView2WebErrorStatus.HostNameNotResolved
                 || falha == CoreWebView2WebErrorStatus.Timeout
                 || falha == CoreWebView2WebErrorStatus.ConnectionAborted
                 || falha == CoreWebView2WebErrorStatus.ConnectionReset
                 || falha == CoreWebView2WebErrorStatus.ServerUnreachable;
-            if (semLuz) web.CoreWebView2.NavigateToString(Paginas.SemConexao(ultimoEndereco ?? new Uri(site, "/dashboard?rtapp=windows").ToString()));
+            if (semRede) web.CoreWebView2.NavigateToString(Paginas.SemConexao(ultimoEndereco ?? new Uri(site, "/dashboard?rtapp=windows").ToString()));
             // The splash is hidden after the first completion, whether it succeeded or failed, so
             // that a failed first load never leaves the window stuck behind it.
             if (!carregouUmaVez) { carregouUmaVez = true; abertura.Visible = false; }
