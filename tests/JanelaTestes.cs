@@ -19,7 +19,7 @@ namespace DranoRex.Testes
 
         public JanelaTestes() { Preparar(); }
 
-        // Trabalho 5: abertura até a primeira navegação, painel em /dashboard?rtapp=windows, título da página.
+        // Abertura até a primeira navegação, painel em /dashboard?rtapp=windows, título da página.
         [Fact]
         public void AbreOPainelDoSiteComOTituloDaPagina()
         {
@@ -40,7 +40,7 @@ namespace DranoRex.Testes
             }
         }
 
-        // Trabalho 7: o link de entrada com código abre /api/app/entrar; outro link deixa a página onde está.
+        // O link de entrada com código abre /api/app/entrar; outro link deixa a página onde está.
         [Fact]
         public void LinkDeEntradaAbreAEntradaDoSite()
         {
@@ -58,7 +58,7 @@ namespace DranoRex.Testes
             }
         }
 
-        // Trabalho 8: o pedido de outra abertura chega pelo canal; antes do motor ele fica guardado e o
+        // O pedido de outra abertura chega pelo canal; antes do motor ele fica guardado e o
         // OnLoad o atende; mais de 512 caracteres não passa.
         [Fact]
         public void PedidoDeOutraAberturaChegaPeloCanal()
@@ -83,7 +83,7 @@ namespace DranoRex.Testes
             }
         }
 
-        // Trabalho 9: o que fica no app, o que é reescrito para ele e o que sai para o navegador.
+        // O que fica no app, o que é reescrito para ele e o que sai para o navegador.
         [Fact]
         public void NavegacaoFicaNoAppOuSaiParaONavegador()
         {
@@ -123,7 +123,7 @@ namespace DranoRex.Testes
             Assert.False(File.Exists(aberto)); // o link que não é da web não foi entregue ao shell
         }
 
-        // Trabalho 10: janela nova do site ou de um irmão abre nesta mesma; de outro site, não.
+        // Janela nova do site ou de um irmão abre nesta mesma; de outro site, não.
         [Fact]
         public void JanelaNovaAbreNoAppSoParaOSite()
         {
@@ -147,7 +147,7 @@ namespace DranoRex.Testes
             Assert.False(File.Exists(aberto));
         }
 
-        // Trabalho 11: sem conexão, o aviso do app leva de volta ao último endereço do site.
+        // Sem conexão, o aviso do app leva de volta ao último endereço do site.
         [Fact]
         public void SemConexaoMostraOAvisoQueVoltaAoUltimoEndereco()
         {
@@ -171,7 +171,7 @@ namespace DranoRex.Testes
             Assert.Contains("data-url=\"http://x.test/?a=&quot;b&#39;c\"", (string)Chamar("Paginas", "SemConexao", "http://x.test/?a=\"b'c"));
         }
 
-        // Trabalho 12: a cor de marca vem só do site e só como #RRGGBB; "voltar" só das páginas do app.
+        // A cor de marca vem só do site e só como #RRGGBB; "voltar" só das páginas do app.
         [Fact]
         public void MensagensDaPaginaSoValemDeQuemPode()
         {
@@ -197,7 +197,7 @@ namespace DranoRex.Testes
             }
         }
 
-        // Trabalho 13: o Recarregar do menu de sistema recarrega; os outros comandos seguem para o Windows.
+        // O Recarregar do menu de sistema recarrega; os outros comandos seguem para o Windows.
         [Fact]
         public void MenuDeSistemaRecarregaEDeixaOResto()
         {
@@ -218,7 +218,7 @@ namespace DranoRex.Testes
             }
         }
 
-        // Trabalho 14: a posição guardada ao fechar volta na janela seguinte, nunca fora de toda tela.
+        // A posição guardada ao fechar volta na janela seguinte, nunca fora de toda tela.
         [Fact]
         public void PosicaoGuardadaVoltaSoDentroDaTela()
         {

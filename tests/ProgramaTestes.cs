@@ -17,7 +17,7 @@ namespace DranoRex.Testes
 
         static int Main(params string[] opcoes) { return (int)Chamar("Programa", "Main", (object)opcoes); }
 
-        // Trabalhos 1, 2 e 4: instala pela janela do instalador e pelo --silencioso; desinstala em
+        // Instala pela janela do instalador e pelo --silencioso; desinstala em
         // silêncio, com e sem --apagar-dados.
         [Fact]
         public void InstalaEDesinstalaParaOUsuario()
@@ -61,7 +61,7 @@ namespace DranoRex.Testes
             finally { File.Delete(pasta); }
         }
 
-        // Trabalho 6: só um endereço http ou https absoluto troca o site.
+        // Só um endereço http ou https absoluto troca o site.
         [Fact]
         public void SiteSoTrocaPorEnderecoHttp()
         {
@@ -79,7 +79,7 @@ namespace DranoRex.Testes
             Environment.SetEnvironmentVariable("DRANOREX_APP_URL", null);
         }
 
-        // Trabalho 7: só o link de entrada com 20 a 128 caracteres permitidos, e nada depois, tem código.
+        // Só o link de entrada com 20 a 128 caracteres permitidos, e nada depois, tem código.
         [Fact]
         public void CodigoSoDoLinkDeEntrada()
         {
@@ -89,7 +89,7 @@ namespace DranoRex.Testes
                 Assert.Null(Chamar("Programa", "CodigoDoPedido", pedido));
         }
 
-        // Trabalho 16: o WebView2 sai de dentro do exe: as bibliotecas pelo nome, o carregador para a
+        // O WebView2 sai de dentro do exe: as bibliotecas pelo nome, o carregador para a
         // pasta de dados, na subpasta da arquitetura.
         [Fact]
         public void MotorSaiDeDentroDoExe()
