@@ -194,9 +194,9 @@ namespace DranoRex {
   });
 })();");
 
+            pronto = true;
             // The field is cleared before handling so that a nested TratarPedido cannot process
             // the same request twice.
-            pronto = true;
             if (pendente != null) {
                 string p = pendente; pendente = null;
                 TratarPedido(p);
