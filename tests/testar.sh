@@ -5,7 +5,6 @@ set -e
 cd "$(dirname "$0")/.."
 dotnet build tests/DranoRex.Testes.csproj
 pacotes=${NUGET_PACKAGES:-$HOME/.nuget/packages}
-mkdir -p tests/obj
 casa=$(mktemp -d "$PWD/tests/obj/casa.XXXXXX")
 # O próprio Xvfb escolhe um display livre e diz qual é (-displayfd); sem -auth ele aceita as conexões
 # locais, e os testes não dependem de um arquivo de cookie em /tmp.
